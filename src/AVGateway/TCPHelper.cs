@@ -65,6 +65,10 @@ namespace nsAVGateway
 
     public class TCPHelper
     {
+        public const byte ASCII_STX = 0x02;
+        public const byte ASCII_ETX = 0x03;
+        public const byte ASCII_SP = 0x20;
+
         public static void CloseAndDeleteStreamAndSocket(ref NetworkStream networkStream, ref TcpClient tcpClient)
         {
             if (networkStream != null)

@@ -82,7 +82,7 @@ namespace nsAVGateway
                 catch { }
             }
         }
-        public void Debug(int iDirection, string sDescription, string sDestinationAddress, byte[] bBuffer, int iOffset, int iBufferLength, string sBuffer)
+        public void Debug(int iDirection, string sDescription, string sDestinationAddress, byte[] bBuffer, int iOffset, int iBufferLength, string sBuffer = null)
         {
             string sData = "";
             if (PrivateProfile.GetIniFileInt(sIniFile, "General", "ContinousDebug", 0)==0)
