@@ -140,8 +140,8 @@ namespace nsAVGateway
                                                                 if (inBuffer[i] == 0x06)
                                                                 {
                                                                     // ACK, kolla hur många som ska acks, om rätt antal gör svar med Status=0 och gör ett success remark
-                                                                    iExcpectedNumberOfAcks--;
-                                                                    if (iExcpectedNumberOfAcks <= 0)
+                                                                    tssThread.iExcpectedNumberOfAcks--;
+                                                                    if (tssThread.iExcpectedNumberOfAcks <= 0)
                                                                     {
                                                                         tssThread.xmlResponseWhenAcksAreOk.SelectSingleNode("AlarmResponse").AppendChild(TCPHelper.CreateResponseElement(tssThread.xmlResponseWhenAcksAreOk, "Status", "0"));
                                                                         bSendXML = TCPHelper.GetXMLPacketBytes(tssThread.xmlResponseWhenAcksAreOk);
