@@ -26,7 +26,8 @@ namespace nsAVGateway.Tests
 
         public string Output { get { lock (sbOutput) return sbOutput.ToString(); } }
 
-        public string LogFile(string sName) { return Path.Combine(Dir, "LogFiles", string.Format(sName, DateTime.Now)); }
+        // Sökvägen i LogFiles för namnet, där {0} är dagens datum minus iDaysAgo dagar
+        public string LogFile(string sName, int iDaysAgo = 0) { return Path.Combine(Dir, "LogFiles", string.Format(sName, DateTime.Now.AddDays(-iDaysAgo))); }
 
         private ProcessStartInfo StartInfo(string sProgram, string sArguments)
         {
