@@ -49,12 +49,12 @@ namespace nsAVGateway.Tests
         }
 
         // Startar AVGateway (standard: i konsolläge) och väntar tills alla portar är startade
-        public int Start(string sProgram = "mono", string sArguments = "AVGateway.exe", string sStarted = "Startade alla sockets och trådar")
+        public int Start(string sProgram = "mono", string sArguments = "AVGateway.exe")
         {
             process = Process.Start(StartInfo(sProgram, sArguments));
             process.OutputDataReceived += (o, e) => { if (e.Data != null) lock (sbOutput) sbOutput.AppendLine(e.Data); };
             process.BeginOutputReadLine();
-            WaitFor(sStarted);
+            WaitFor("Startade alla sockets och trådar");
             return process.Id;
         }
 
