@@ -58,9 +58,12 @@ namespace nsAVGateway.Tests
             Assert.Equal(sStatus, xmlResponse.SelectSingleNode(sRoot + "/Status").InnerText);
         }
 
-        private static void ReceiveGreeting(TcpClient tcpAlarmViewer)
+        // Ansluter som AlarmViewer och kontrollerar hälsningen STX "AVGATEWAY" ETX
+        private static TcpClient ConnectAlarmViewer(int iPort)
         {
+            TcpClient tcpAlarmViewer = Gateway.Connect(iPort);
             Assert.Equal("\x02" + "AVGATEWAY\x03", Encoding.ASCII.GetString(Gateway.Receive(tcpAlarmViewer, 11)));
+            return tcpAlarmViewer;
         }
 
         // Tar emot en ram som SendEventToAlarmViewer bygger den, kontrollerar den och returnerar flaggor och data
@@ -83,9 +86,8 @@ namespace nsAVGateway.Tests
             using (Gateway gateway = new Gateway("[Port/AV]\nPortType=1\nListenPort=47201\nTestTelegramInterval=300\n"))
             {
                 gateway.Start();
-                using (TcpClient tcpAlarmViewer = Gateway.Connect(47201))
+                using (TcpClient tcpAlarmViewer = ConnectAlarmViewer(47201))
                 {
-                    ReceiveGreeting(tcpAlarmViewer);
                     Assert.Equal(new byte[] { 0x07, 0x07 }, Gateway.Receive(tcpAlarmViewer, 2));
                 }
             }
@@ -102,9 +104,8 @@ namespace nsAVGateway.Tests
                     Gateway.Send(tcpMulticom, TestRequest);
                     AssertResponse(ReceiveXml(tcpMulticom, "TestResponse"), "TestResponse", "17", "5");
 
-                    using (TcpClient tcpAlarmViewer = Gateway.Connect(47211))
+                    using (TcpClient tcpAlarmViewer = ConnectAlarmViewer(47211))
                     {
-                        ReceiveGreeting(tcpAlarmViewer);
                         Gateway.Send(tcpMulticom, TestRequest.Substring(0, 50));
                         Thread.Sleep(300);
                         Gateway.Send(tcpMulticom, TestRequest.Substring(50));
@@ -120,10 +121,9 @@ namespace nsAVGateway.Tests
             using (Gateway gateway = new Gateway("[Port/AV]\nPortType=1\nListenPort=47221\n[Port/MC]\nPortType=100\nListenPort=47222\n"))
             {
                 gateway.Start();
-                using (TcpClient tcpAlarmViewer = Gateway.Connect(47221))
+                using (TcpClient tcpAlarmViewer = ConnectAlarmViewer(47221))
                 using (TcpClient tcpMulticom = Gateway.Connect(47222))
                 {
-                    ReceiveGreeting(tcpAlarmViewer);
                     string sRequest = AlarmRequest(new string('A', 320));
                     Gateway.Send(tcpMulticom, sRequest);
                     byte bFlags1, bFlags2, bFlags3;
@@ -156,10 +156,9 @@ namespace nsAVGateway.Tests
             {
                 gateway.Start();
                 AESCrypto aesCrypto = new AESCrypto("Hemligt");
-                using (TcpClient tcpAlarmViewer = Gateway.Connect(47231))
+                using (TcpClient tcpAlarmViewer = ConnectAlarmViewer(47231))
                 using (TcpClient tcpMulticom = Gateway.Connect(47232))
                 {
-                    ReceiveGreeting(tcpAlarmViewer);
                     SendEncrypted(tcpMulticom, aesCrypto, TestRequest);
                     AssertResponse(ReceiveEncryptedXml(tcpMulticom, aesCrypto), "TestResponse", "17", "0");
 
@@ -181,10 +180,9 @@ namespace nsAVGateway.Tests
             using (Gateway gateway = new Gateway("[Port/AV]\nPortType=1\nListenPort=47241\n[Port/MC]\nPortType=100\nListenPort=47242\nTestRequestTimeout=1000\nTestRequestFailCode=LINKFEL\nTestRequestOkCode=LINKOK\n"))
             {
                 gateway.Start();
-                using (TcpClient tcpAlarmViewer = Gateway.Connect(47241))
+                using (TcpClient tcpAlarmViewer = ConnectAlarmViewer(47241))
                 using (TcpClient tcpMulticom = Gateway.Connect(47242))
                 {
-                    ReceiveGreeting(tcpAlarmViewer);
                     byte bFlags;
                     Assert.Equal("LINKFEL", ReceiveFrame(tcpAlarmViewer, '0', out bFlags));
                     Thread.Sleep(1500);
