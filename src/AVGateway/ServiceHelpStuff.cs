@@ -71,7 +71,7 @@ namespace nsAVGateway
 
             GetModuleFileName(0, sb, 255);
 
-            string svcPath = sb.ToString();
+            string svcPath = "\"" + sb.ToString() + "\"";
 
             IntPtr sc_handle = IntPtr.Zero;
 

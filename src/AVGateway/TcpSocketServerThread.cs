@@ -303,6 +303,11 @@ namespace nsAVGateway
                                         {
                                             AVGateway.SysLog.SysLog("Could not decode XML message from " + sClientIP + " (fragmented?), will try again when we get more data");
                                             // Ignorera fel, försök nästa runda när vi fått mer data
+                                            // Ett komplett meddelande som ändå inte går att avkoda kastas, annars fastnar alla följande i bufferten
+                                            if (sReceived.IndexOf("</AlarmRequest>", StringComparison.OrdinalIgnoreCase) != -1 || sReceived.IndexOf("</TestRequest>", StringComparison.OrdinalIgnoreCase) != -1)
+                                            {
+                                                inBufferLength = 0;
+                                            }
                                         }
                                     }
                                     break;

@@ -11,7 +11,8 @@ namespace nsAVGateway.Tests
     // Kör den riktiga AVGateway.exe under Mono, som README:n gör, i en egen katalog med testets egen AVGateway.ini
     public sealed class Gateway : IDisposable
     {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "AVGatewayTest_" + Guid.NewGuid().ToString("N"));
+        // Mellanslag i sökvägen som i "C:\Program Files"
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "AVGateway Test_" + Guid.NewGuid().ToString("N"));
         private readonly StringBuilder sbOutput = new StringBuilder();
         private Process process;
 

@@ -94,7 +94,7 @@ namespace nsAVGateway.Tests
         }
 
         [Fact]
-        public void MulticomPort_AnswersTestRequestWithStatus5WithoutAndStatus0WithAlarmViewer_AlsoInTwoPieces()
+        public void MulticomPort_AnswersTestRequestWithStatus5WithoutAndStatus0WithAlarmViewer_AlsoInTwoPieces_AndAfterTwoInOneRead()
         {
             using (Gateway gateway = new Gateway("[Port/AV]\nPortType=1\nListenPort=47211\n[Port/MC]\nPortType=100\nListenPort=47212\n"))
             {
@@ -109,6 +109,12 @@ namespace nsAVGateway.Tests
                         Gateway.Send(tcpMulticom, TestRequest.Substring(0, 50));
                         Thread.Sleep(300);
                         Gateway.Send(tcpMulticom, TestRequest.Substring(50));
+                        AssertResponse(ReceiveXml(tcpMulticom, "TestResponse"), "TestResponse", "17", "0");
+
+                        // Två meddelanden i samma läsning går inte att avkoda; de kastas och nästa besvaras
+                        Gateway.Send(tcpMulticom, TestRequest + TestRequest);
+                        Thread.Sleep(300);
+                        Gateway.Send(tcpMulticom, TestRequest);
                         AssertResponse(ReceiveXml(tcpMulticom, "TestResponse"), "TestResponse", "17", "0");
                     }
                 }

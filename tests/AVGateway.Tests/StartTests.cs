@@ -27,7 +27,8 @@ namespace nsAVGateway.Tests
             using (Gateway gateway = new Gateway("[Port/AV]\nPortType=1\nListenPort=47111\n"))
             {
                 Assert.Contains("AVGateway installerades som tjänst", gateway.Run("/I"));
-                int iPid = gateway.Start("mono-service", "--no-daemon -l:" + Path.Combine(gateway.Dir, "lock") + " AVGateway.exe");
+                Assert.Contains("BinaryPathName=\"" + Path.Combine(gateway.Dir, "AVGateway.exe") + "\"\n", File.ReadAllText(Path.Combine(gateway.Dir, "scm", "AVGateway")));
+                int iPid = gateway.Start("mono-service", "--no-daemon -l:lock AVGateway.exe");
                 Assert.Contains("AVGateway startas som tjänst", gateway.Output);
                 gateway.WaitFor("AVGateway was started as a Service");
                 Process.Start("kill", "-TERM " + iPid).WaitForExit();
