@@ -107,7 +107,7 @@ namespace nsAVGateway
             // Lock för att förhindra samtidig åtkomst, varje nyanländ klient tilldelas en egen tråd
 			lock (this)
 			{
-				if (PortType == 100 || PortType == 101)
+				if (PortType == AVGateway.PortType_Multicom_XML || PortType == AVGateway.PortType_Multicom_XML_Encrypted)
 				{ // Kontrollerar larmuppringningens länk
 					// Har TestRequest kommit kontrollintervallet?
 					if (TestRequestTimeout > 0)
@@ -138,7 +138,7 @@ namespace nsAVGateway
                                 TCPHelper.CloseAndDeleteStreamAndSocket(ref tcpSocketServerThread.networkStream, ref tcpSocketServerThread.tcpClient);
                             }
                         }
-                        if (PortType == 1 && TestTelegramInterval > 0)
+                        if (PortType == AVGateway.PortType_AlarmViewer && TestTelegramInterval > 0)
                         {
                             tcpSocketServerThread.TestTelegramTimer += iElapsedMillisecs;
                             if (tcpSocketServerThread.TestTelegramTimer >= TestTelegramInterval)
@@ -154,7 +154,7 @@ namespace nsAVGateway
         public void SendEventToAlarmViewer(string sPlainText, System.Xml.XmlNode AlarmRequest, TcpSocketServerThread SendingTcpSocketServerThread, char cProtocolType)
         {
             foreach (TcpSocketServer tcpSocketServer in AVGateway.SourceServerConnections)
-                if (tcpSocketServer.PortType == 1)
+                if (tcpSocketServer.PortType == AVGateway.PortType_AlarmViewer)
                 {
                     lock (tcpSocketServer)
                     {

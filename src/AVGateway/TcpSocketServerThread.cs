@@ -53,7 +53,7 @@ namespace nsAVGateway
                         {
                             bSendData = encoding.GetBytes(SendString);
                         }
-                        AVGateway.SysLog.Debug(0, SocketServer.Section, sClientIP, bSendData, 0, bSendData.GetLength(0));
+                        AVGateway.SysLog.Debug(SysLogAndDebug.Direction_AVGateway2TcpClient, SocketServer.Section, sClientIP, bSendData, 0, bSendData.GetLength(0));
                         networkStream.Write(bSendData, 0, bSendData.GetLength(0));
                         bOK = true;
                     }
@@ -94,16 +94,16 @@ namespace nsAVGateway
                     if (SocketServer.PortType == AVGateway.PortType_AlarmViewer)
                     {
                         // Skicka STX Text ETX
-                        SendString("" + (Char)0x02, null, 0);
+                        SendString("" + (Char)TCPHelper.ASCII_STX, null, 0);
                         SendString("AVGATEWAY", null, 0);
-                        SendString("" + (Char)0x03, null, 0);
+                        SendString("" + (Char)TCPHelper.ASCII_ETX, null, 0);
                     }
 
                     while (SocketServer.ThreadsShouldRun)
                     {
                         if ((n = networkStream.Read(inBuffer, inBufferLength, BUFLENGTH - inBufferLength)) > 0)
                         {
-                            AVGateway.SysLog.Debug(1, SocketServer.Section, sClientIP, inBuffer, inBufferLength, n);
+                            AVGateway.SysLog.Debug(SysLogAndDebug.Direction_TcpClient2AVGateway, SocketServer.Section, sClientIP, inBuffer, inBufferLength, n);
                             TimeoutTimer = 0;
                             inBufferLength = inBufferLength + n;
                             if (inBufferLength == BUFLENGTH)
