@@ -29,18 +29,18 @@ namespace nsAVGateway
 
         public static void Run()
         {
-            String sPCIINIFile = PrivateProfile.IniFileFullname();
+            String sIniFile = PrivateProfile.IniFileFullname();
 
             IsRunning = true;
             StartDateTime = DateTime.Now;
-            List<String> sCategories = PrivateProfile.GetCategories(sPCIINIFile);
+            List<String> sCategories = PrivateProfile.GetCategories(sIniFile);
 
 
             foreach (String sSection in sCategories)
             {
                 if (sSection.StartsWith("Port/", StringComparison.OrdinalIgnoreCase))
                 {
-                    int iPortType = PrivateProfile.GetIniFileInt(sPCIINIFile, sSection, "PortType", 0);
+                    int iPortType = PrivateProfile.GetIniFileInt(sIniFile, sSection, "PortType", 0);
                     switch (iPortType)
                     {
                         case AVGateway.PortType_AlarmViewer:

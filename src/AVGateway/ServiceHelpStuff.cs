@@ -57,7 +57,7 @@ namespace nsAVGateway
         public static extern int StartService(IntPtr SVHANDLE, int dwNumServiceArgs, string lpServiceArgVectors);
 
         [DllImport("advapi32.dll", SetLastError = true)]
-        public static extern IntPtr OpenService(IntPtr SCHANDLE, string lpSvcName, int dwNumServiceArgs);
+        public static extern IntPtr OpenService(IntPtr SCHANDLE, string lpSvcName, int dwDesiredAccess);
 
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern int DeleteService(IntPtr SVHANDLE);

@@ -158,7 +158,7 @@ namespace nsAVGateway
                                                                         {
                                                                             bSendXML = tssThread.SocketServer.AESCryptoManager.AESEncrypt(bSendXML, bSendXML.Length);
                                                                         }
-                                                                        catch (Exception eDecrypt)
+                                                                        catch (Exception eEncrypt)
                                                                         {
                                                                             AVGateway.SysLog.SysLog("Could not encrypt message to " + sClientIP);
                                                                             // Gör ingenting
@@ -206,7 +206,7 @@ namespace nsAVGateway
                                             sReceived = SocketServer.AESCryptoManager.AESDecrypt(inBuffer, inBufferLength);
                                             PleaseEncryptAnswer = true;
                                         }
-                                        catch (Exception ecrypt)
+                                        catch (Exception eDecrypt)
                                         {
                                             AVGateway.SysLog.SysLog("Could not decrypt message from " + sClientIP + " (fragmented?), will try again next package");
                                             // Gör ingenting
@@ -289,7 +289,7 @@ namespace nsAVGateway
                                                     {
                                                         bSendXML = SocketServer.AESCryptoManager.AESEncrypt(bSendXML, bSendXML.Length);
                                                     }
-                                                    catch (Exception eDecrypt)
+                                                    catch (Exception eEncrypt)
                                                     {
                                                         AVGateway.SysLog.SysLog("Could not encrypt message to " + sClientIP);
                                                         // Gör ingenting
