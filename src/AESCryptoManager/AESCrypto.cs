@@ -80,7 +80,6 @@ namespace ALRILIX.AESCryptoManager
 
         public string AESDecrypt(byte[] byteArrayToDecrypt, int byteArrayToDecryptLength)
         {
-            byte[] encryptedDataBase64 = null;
             byte[] encryptedData = null;
             byte[] decryptedData = null;
             string sDecryptedStr = "";
@@ -90,12 +89,10 @@ namespace ALRILIX.AESCryptoManager
             string s = Encoding.UTF8.GetString(byteArrayToDecrypt, 0, byteArrayToDecryptLength);
             if (s.Contains("\0"))
                 s = s.Substring(0,s.IndexOf("\0"));
-            
-            encryptedDataBase64 = Encoding.UTF8.GetBytes(s);
-        
+
             try
             {
-                encryptedData = Convert.FromBase64String(Encoding.UTF8.GetString(encryptedDataBase64)); // back convertion
+                encryptedData = Convert.FromBase64String(s); // back convertion
                 // Create a new instance of the RijndaelManaged 
                 // class.  This generates a new key and initialization  
                 // vector (IV). 

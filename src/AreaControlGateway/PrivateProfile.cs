@@ -22,8 +22,7 @@ namespace nsAVGateway
         {
             string sPath = Assembly.GetExecutingAssembly().Location;
     		FileInfo fileInfo = new FileInfo(sPath);
-    		string sPath1 = fileInfo.Directory.FullName;
-            return sPath1;
+            return fileInfo.Directory.FullName;
         }
         public static string LogFilesPath()
         {
